@@ -188,9 +188,9 @@ public static class Content
         var tris = new List<int>();
         foreach (var (a, b, c, d) in new[] { (0, 2, 3, 1), (5, 7, 6, 4), (4, 6, 2, 0), (1, 3, 7, 5), (2, 6, 7, 3), (4, 0, 1, 5) })
             tris.AddRange([a, b, c, a, c, d]);
-        var mesh = new Mesh { name = name + "_box", vertices = corners, triangles = [.. tris] };
+        var mesh = new Mesh { name = name + "_box", vertices = corners };
+        mesh.SetTriangles([.. tris], 0);
         mesh.RecalculateNormals();
-        mesh.RecalculateBounds();
         return mesh;
     }
 }

@@ -26,9 +26,6 @@ public class Mesh : Object
         set { while (_subMeshes.Count > value) _subMeshes.RemoveAt(value); while (_subMeshes.Count < value) _subMeshes.Add([]); }
     }
 
-    // Reads every submesh's triangles; writing sets submesh 0.
-    public int[] triangles { get => _subMeshes.SelectMany(t => t).ToArray(); set => SetTriangles(value, 0); }
-    public int[] GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
     public void SetTriangles(int[] triangles, int submesh) { _subMeshes[submesh] = (int[])triangles.Clone(); RecalculateBounds(); }
 
     public void RecalculateBounds()
@@ -95,11 +92,8 @@ public class Material : Object
     public bool HasProperty(string name) => _props.ContainsKey(name);
     public float GetFloat(string name) => _props.GetValueOrDefault(name) is float f ? f : 0;
     public void SetFloat(string name, float value) => _props[name] = value;
-    public Texture GetTexture(string name) => _props.GetValueOrDefault(name) as Texture;
     public void SetTexture(string name, Texture value) => _props[name] = value;
-    public Vector2 GetTextureScale(string name) => _props.GetValueOrDefault(name + " scale") is Vector2 v ? v : Vector2.one;
     public void SetTextureScale(string name, Vector2 value) => _props[name + " scale"] = value;
-    public Vector2 GetTextureOffset(string name) => _props.GetValueOrDefault(name + " offset") is Vector2 v ? v : Vector2.zero;
     public void SetTextureOffset(string name, Vector2 value) => _props[name + " offset"] = value;
 }
 
@@ -125,8 +119,6 @@ public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 
 public class Camera : Behaviour
 {
     public float fieldOfView { get; set; } = 60;
-    public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000;
     public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
     public Color backgroundColor { get; set; } = Color.black;
     public RenderTexture targetTexture { get; set; }
@@ -214,6 +206,5 @@ public class Texture2D : Texture
 public class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
 }

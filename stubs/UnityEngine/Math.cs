@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: vectors, rotations, matrices, boxes, rects, colours and Mathf.
 // Written from what the plugin calls, not from Unity's code.
 using System;
-using System.Linq;
 using N = System.Numerics;
 
 namespace UnityEngine;
@@ -12,10 +11,6 @@ public struct Vector2
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
 }
 
 public struct Vector3
@@ -42,7 +37,6 @@ public struct Vector3
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     // Too short to have a direction: zero.
     public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -118,7 +112,6 @@ public struct Matrix4x4
     // An uninvertible matrix (a zero scale) gives zeros.
     public Matrix4x4 inverse => new(N.Matrix4x4.Invert(m, out var inv) ? inv : default);
     public Vector3 MultiplyPoint3x4(Vector3 p) => From(N.Vector3.Transform(new N.Vector3(p.x, p.y, p.z), m));
-    public Vector3 MultiplyVector(Vector3 v) => From(N.Vector3.TransformNormal(new N.Vector3(v.x, v.y, v.z), m));
     private static Vector3 From(N.Vector3 v) => new(v.X, v.Y, v.Z);
 }
 
@@ -143,10 +136,6 @@ public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
 }
 
 public struct Color
@@ -155,7 +144,6 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color clear => new(0, 0, 0, 0);
     public static Color black => new(0, 0, 0, 1);
-    public static Color white => new(1, 1, 1, 1);
 }
 
 public static class Mathf
@@ -163,17 +151,13 @@ public static class Mathf
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
-    public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => MathF.Abs(f);
     public static float Min(float a, float b) => MathF.Min(a, b);
     public static float Max(float a, float b) => MathF.Max(a, b);
     public static int Min(int a, int b) => Math.Min(a, b);
     public static int Max(int a, int b) => Math.Max(a, b);
-    public static float Min(params float[] v) => v.Length == 0 ? 0 : v.Min();
-    public static float Max(params float[] v) => v.Length == 0 ? 0 : v.Max();
     public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
@@ -184,9 +168,6 @@ public static class Mathf
     // Halves go to the even neighbour.
     public static float Round(float f) => MathF.Round(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static bool Approximately(float a, float b) => MathF.Abs(a - b) <= 1e-6f * MathF.Max(1, MathF.Max(MathF.Abs(a), MathF.Abs(b)));
 }

@@ -275,7 +275,6 @@ public class Transform : Component
     public Vector3 lossyScale => _parent == null ? _scale : Vector3.Scale(_parent.lossyScale, _scale);
     public Vector3 up => rotation * Vector3.up;
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
 
     public Matrix4x4 localToWorldMatrix =>
         (_parent == null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.TRS(_position, _rotation, _scale);
@@ -283,7 +282,6 @@ public class Transform : Component
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
