@@ -133,8 +133,9 @@ public static class Physics
         int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
         var hits = new List<RaycastHit>();
+        var dir = direction.normalized;
         foreach (var c in Query(layerMask, queryTriggerInteraction))
-            if (c.Ray(origin, direction.normalized, maxDistance, out var hit)) hits.Add(hit);
+            if (c.Ray(origin, dir, maxDistance, out var hit)) hits.Add(hit);
         return hits.ToArray();
     }
 
