@@ -52,7 +52,7 @@ internal static class Icons
         var stage = new GameObject("Brisatro_IconStage");
         stage.transform.position = Stage;
         GameObject shot = null;
-        RenderTexture target = null;
+        RenderTexture target = null, was = RenderTexture.active;
         Texture2D pic = null;
         try
         {
@@ -90,18 +90,17 @@ internal static class Icons
             cam.targetTexture = target;
             cam.Render();
 
-            var was = RenderTexture.active;
             RenderTexture.active = target;
             pic = new Texture2D(size, size, TextureFormat.RGBA32, false);
             pic.ReadPixels(new Rect(0, 0, size, size), 0, 0);
             pic.Apply();
-            RenderTexture.active = was;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, pic.EncodeToPNG());
         }
         finally
         {
-            // Nothing stays behind: no objects, no render target.
+            // Nothing stays behind: no objects, no render target, not even as the active one.
+            RenderTexture.active = was;
             if (shot != null) shot.GetComponent<Camera>().targetTexture = null;
             if (target != null)
             {
