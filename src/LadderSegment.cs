@@ -233,8 +233,9 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
                     Vector3 at = hit.point + Vector3.up * 0.05f;
                     // Body check from 0.5 m to 1.55 m above the feet, leaving the lowest part of
                     // the body out so small bumps on the ground don't block the spot.
-                    if (Physics.CheckCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
-                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore)) continue;
+                    // The ladder itself doesn't count, as in PathBlocked.
+                    if (System.Array.Exists(Physics.OverlapCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
+                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore), c => c.GetComponentInParent<LadderSegment>() == null)) continue;
                     spot = at;
                     look = dir;
                     return true;
@@ -262,10 +263,13 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
                 foreach (var hit in all)
                 {
                     if (hit.collider.GetComponentInParent<LadderSegment>() != null) continue;
+                    // Footing within TopZone of the top is where a climber at the top already is,
+                    // not a way down; all later hits are higher.
+                    if (hit.point.y >= top.Top.y - TopZone) break;
                     ground = true;
                     Vector3 at = hit.point + Vector3.up * 0.05f;
-                    if (Physics.CheckCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
-                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore)) continue;
+                    if (System.Array.Exists(Physics.OverlapCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
+                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore), c => c.GetComponentInParent<LadderSegment>() == null)) continue;
                     // The way along the ladder's column must be clear.
                     if (PathBlocked(top.Foot + dir * PathOffset, at.y + 0.7f, top.Top.y + 1.2f)) break;
                     spot = at;

@@ -98,6 +98,17 @@ public class JobTests : Site
         Stand(x, 0f, 1.2f);
         Assert.Contains("MESSAGE: Something is in the way", Printed(() => foot.Interact(Me, false, false)));
         Assert.Equal(0f, Me.transform.position.y);
+        // From the landing, with that way down blocked: refused too, not moved along the landing.
+        Stand(x, 4.1f, -0.8f);
+        Assert.Contains("MESSAGE: Something is in the way", Printed(() => foot.Interact(Me, false, false)));
+        Assert.Equal(-0.8f, Me.transform.position.z);
+
+        // Set 0.5 m up, the ladder reaches over a bare wall top: its own rails don't block the step onto it.
+        foreach (var y in new[] { 0f, 2f }) Spawn("woodwall", x + 10f, y, 0f);
+        var raised = Stack(Wood.Prefab, 2, x + 10f, 0.5f, z)[0];
+        Stand(x + 10f, 0f, 1.2f);
+        raised.Interact(Me, false, false);
+        Assert.Equal(4.05f, Me.transform.position.y, 0.01f);
 
         var alone = Stack(Wood.Prefab, 2, x + 20f, 0f, 0f)[0];
         Stand(x + 20f, 0f, 1f);
