@@ -567,11 +567,12 @@ internal class Preview : MonoBehaviour
 
             Note("hover at the top: " + foot.GetHoverText().Replace("\n", " | "));
             // The same foot segment is used again; the test expects the interaction from the top
-            // to bring the player back down in front of the wall.
+            // to bring the player back down in front of the wall, so it can't pass without the
+            // climb up.
             foot.Interact(player, false, false);
             yield return new WaitForSeconds(1.5f);
             var down = L(player.transform.position);
-            Note($"{(Mathf.Abs(down.y - floorTop) < 0.6f && down.z > wallFront ? "PASS" : "FAIL")}  climb down from the top: now at {down} local");
+            Note($"{(onTop && Mathf.Abs(down.y - floorTop) < 0.6f && down.z > wallFront ? "PASS" : "FAIL")}  climb down from the top: now at {down} local");
         }
     }
 

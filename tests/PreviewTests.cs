@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace Brisatro.Tests;
@@ -83,5 +86,39 @@ public class TrailerRunTests
         var frames = Directory.GetFiles(Path.Combine(dir, "frames")).Select(Path.GetFileName).Order().ToArray();
         Assert.Equal(Enumerable.Range(0, 1320).Select(f => $"f{f:D5}.jpg"), frames);
         Assert.Contains("trailer: 1320 frames", run.Report);
+    }
+}
+
+// The preview in this process's world, with climbing broken: a climb that moved nobody is no PASS.
+[Collection("world")]
+public class PreviewClimbTests : Site
+{
+    private static bool Stuck(ref bool __result)
+    {
+        __result = false;
+        return false;
+    }
+
+    [Fact]
+    public void Preview_ClimbsThatMoveNobodyFail()
+    {
+        var harmony = new Harmony("brisatro.tests");
+        harmony.Patch(AccessTools.Method(typeof(LadderSegment), nameof(LadderSegment.Interact)), new HarmonyMethod(typeof(PreviewClimbTests), nameof(Stuck)));
+        var host = new GameObject("preview");
+        try
+        {
+            // The site goes up round the player, far from the other tests' sites.
+            Stand(1000f, 0f, 0f);
+            host.AddComponent<Preview>();
+            Assert.True(Application.Run(2_000_000));
+        }
+        finally
+        {
+            harmony.UnpatchAll("brisatro.tests");
+            UnityEngine.Object.Destroy(host);
+        }
+        var report = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, Preview.ReportFile));
+        Assert.Contains("FAIL  climb up from the foot", report);
+        Assert.Contains("FAIL  climb down from the top", report);
     }
 }
