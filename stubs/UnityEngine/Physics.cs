@@ -158,10 +158,6 @@ public static class Physics
             .Where(c => c.bounds.Intersects(reach) && c.Distance(point0, point1) <= radius).ToArray();
     }
 
-    public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = ~0,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = ~0,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Query(layerMask, queryTriggerInteraction).Where(c => c.Distance(position) <= radius).ToArray();
