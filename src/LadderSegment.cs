@@ -15,7 +15,7 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
     private const float LinkTolerance = 0.3f;
     private const int MaxSegments = 200;
     private const float StepOff = 0.75f;
-    private static readonly float[] StepOffs = [0.75f, 0.45f, 0.25f];   // off the rail
+    private static readonly float[] StepOffs = [StepOff, 0.45f, 0.25f];   // off the rail
     private const float TopZone = 1f;    // within 1 m of the top of the ladder: go down
     private const float BottomZone = 1f;    // within 1 m of the bottom: go up
     private const float LookDownY = -0.31f; // looking below this counts as "down"
@@ -111,10 +111,8 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
 
     private bool WantsDown(Humanoid who, out LadderSegment top, out LadderSegment bottom, out int segments)
     {
-        var neck = End(up: true, out int above);
-        var foot = End(up: false, out int below);
-        top = neck;
-        bottom = foot;
+        top = End(up: true, out int above);
+        bottom = End(up: false, out int below);
         segments = above + below + 1;
         float level = who.transform.position.y;
         // Top check comes first, so on a very short ladder where both zones overlap the player
@@ -162,32 +160,32 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
         bool down = WantsDown(character, out var top, out var bottom, out int segments);
         // Taken from the top segment, so a bent or rotated lower piece doesn't change which side
         // the climber is on.
-        Vector3 join = TowardClimber(top, character.transform.position);
+        Vector3 ownSide = TowardClimber(top, character.transform.position);
         // The far side of the ladder from the climber is tried first, then the climber's own side.
-        Vector3 towardBase = -join;
+        Vector3 farSide = -ownSide;
 
         bool good;
         Vector3 spot, look;
         bool ground;
         if (down)
         {
-            good = FindLowest(top, bottom, new[] { towardBase, join },
+            good = FindLowest(top, bottom, new[] { farSide, ownSide },
                 out spot, out look, out ground);
         }
         else
         {
             // Refused here, with a message, when the way up the ladder's column is blocked.
-            Vector3 about = top.Foot + join * PathOffset;
+            Vector3 column = top.Foot + ownSide * PathOffset;
             // Checked from about waist height to just above the top, only when climbing up; going
             // down checks the column per candidate spot in FindLowest.
-            if (PathBlocked(about, character.transform.position.y + 0.7f,
+            if (PathBlocked(column, character.transform.position.y + 0.7f,
                 top.Top.y + 1.2f))
             {
                 character.Message(MessageHud.MessageType.Center, Blocked);
                 return false;
             }
             // Footing may be up to a step higher than the top or 1 m lower.
-            good = FindSpot(top.Top, new[] { towardBase, join }, below: -1f, above: MaxStepUp,
+            good = FindSpot(top.Top, new[] { farSide, ownSide }, below: -1f, above: MaxStepUp,
                 out spot, out look, out ground);
         }
 
