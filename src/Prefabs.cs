@@ -128,62 +128,62 @@ internal static class Prefabs
     }
 
     var wear = rail.GetComponent<WearNTear>();
-    var aboutRail = rail.GetComponent<Piece>();
-    var aboutRung = rung.GetComponent<Piece>();
+    var railPiece = rail.GetComponent<Piece>();
+    var rungPiece = rung.GetComponent<Piece>();
 
     // their looks, per state; the copied one's own shader on every part
-    var frames = new Material[3];
+    var woodMats = new Material[3];
     for (var s = 0; s < 3; s++)
-      frames[s] = LookParts(rail, StateOf(wear, s), "metal").Select(r => r.sharedMaterial).FirstOrDefault() is
+      woodMats[s] = LookParts(rail, StateOf(wear, s), "metal").Select(r => r.sharedMaterial).FirstOrDefault() is
           { } pieceMat
         ? LadderMaterial(pieceMat, v)
         : null;
     // Only the new state needs a material. A worn or broken state without one takes the next less
     // worn look below.
-    if (frames[0] == null)
+    if (woodMats[0] == null)
     {
       BrisatroPlugin.Log.LogWarning($"{v.Prefab}: no material on '{v.Rail}'; skipped");
       return null;
     }
 
     for (var s = 1; s < 3; s++)
-      frames[s] ??= frames[s - 1];
+      woodMats[s] ??= woodMats[s - 1];
 
     // the collars take the pole's metal material, falling back to the wood
-    Material kit = null;
+    Material collarMat = null;
     if (v.Style.Collars)
-      kit = rail.GetComponentsInChildren<MeshRenderer>(true).SelectMany(r => r.sharedMaterials)
-          .FirstOrDefault(m => m != null && m.name.ToLowerInvariant().Contains("metal")) ?? frames[0];
-    // When the pole has no metal material, kit is the wood material itself. It then stays as it is
+      collarMat = rail.GetComponentsInChildren<MeshRenderer>(true).SelectMany(r => r.sharedMaterials)
+          .FirstOrDefault(m => m != null && m.name.ToLowerInvariant().Contains("metal")) ?? woodMats[0];
+    // When the pole has no metal material, collarMat is the wood material itself. It then stays as it is
     // and covers the second submesh too.
-    if (kit != null && kit != frames[0])
+    if (collarMat != null && collarMat != woodMats[0])
     {
-      kit = new Material(kit) { name = $"{kit.name}_brisatro" };
+      collarMat = new Material(collarMat) { name = $"{collarMat.name}_brisatro" };
       // These values are copied so the collars ripple with the same settings as the wood they sit
       // on.
       foreach (var p in new[] { "_RippleDistance", "_RippleFreq", "_ValueNoiseVertex" })
-        if (kit.HasProperty(p) && frames[0].HasProperty(p))
-          kit.SetFloat(p, frames[0].GetFloat(p));
+        if (collarMat.HasProperty(p) && woodMats[0].HasProperty(p))
+          collarMat.SetFloat(p, woodMats[0].GetFloat(p));
     }
 
     // The holder is inactive, so the copy never goes live in the world. It serves only as a
     // template.
-    var l = UnityEngine.Object.Instantiate(rail, _holder.transform, false);
-    l.name = v.Prefab;
-    l.transform.localPosition = Vector3.zero;
-    l.transform.localRotation = Quaternion.identity;
+    var ladder = UnityEngine.Object.Instantiate(rail, _holder.transform, false);
+    ladder.name = v.Prefab;
+    ladder.transform.localPosition = Vector3.zero;
+    ladder.transform.localRotation = Quaternion.identity;
     var pole = rail.GetComponentInChildren<Collider>(true);
     // The layer comes from the pole's own collider, and falls back to "piece" when the pole has
     // none.
     int layer = pole != null ? pole.gameObject.layer : LayerMask.NameToLayer("piece");
 
     // strip the copied pole's looks and colliders
-    for (var i = l.transform.childCount - 1; i >= 0; i--)
-      UnityEngine.Object.DestroyImmediate(l.transform.GetChild(i).gameObject);
-    foreach (var g in l.GetComponents<LODGroup>()) UnityEngine.Object.DestroyImmediate(g);
-    foreach (var r in l.GetComponents<Renderer>()) UnityEngine.Object.DestroyImmediate(r);
-    foreach (var f in l.GetComponents<MeshFilter>()) UnityEngine.Object.DestroyImmediate(f);
-    foreach (var c in l.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(c);
+    for (var i = ladder.transform.childCount - 1; i >= 0; i--)
+      UnityEngine.Object.DestroyImmediate(ladder.transform.GetChild(i).gameObject);
+    foreach (var g in ladder.GetComponents<LODGroup>()) UnityEngine.Object.DestroyImmediate(g);
+    foreach (var r in ladder.GetComponents<Renderer>()) UnityEngine.Object.DestroyImmediate(r);
+    foreach (var f in ladder.GetComponents<MeshFilter>()) UnityEngine.Object.DestroyImmediate(f);
+    foreach (var c in ladder.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(c);
 
     var mesh = LadderMesh.Build(v.Style, false, v.Prefab + "_mesh");
     var meshBroken = LadderMesh.Build(v.Style, true, v.Prefab + "_broken_mesh");
@@ -192,11 +192,11 @@ internal static class Prefabs
     for (var s = 0; s < 3; s++)
     {
       var look = new GameObject(stateNames[s]);
-      look.transform.SetParent(l.transform, false);
+      look.transform.SetParent(ladder.transform, false);
       look.layer = layer;
       look.AddComponent<MeshFilter>().sharedMesh = s == 2 ? meshBroken : mesh;
       look.AddComponent<MeshRenderer>().sharedMaterials =
-        kit != null ? [frames[s], kit] : [frames[s]];
+        collarMat != null ? [woodMats[s], collarMat] : [woodMats[s]];
       if (v.PoleRails)
         AddPoleRails(look.transform, rail, StateOf(wear, s), v, layer);
       look.SetActive(s == 0);
@@ -205,30 +205,30 @@ internal static class Prefabs
 
     // one box around both rails
     var col = new GameObject("collider");
-    col.transform.SetParent(l.transform, false);
+    col.transform.SetParent(ladder.transform, false);
     col.layer = layer;
     var box = col.AddComponent<BoxCollider>();
     // With RailRadius .085 the box is 0.79 m wide (0.62 + 0.17) and 0.17 m deep. With a centre at
     // y = 1 and a height of 2, it spans 0 to 2 m.
     var colliderWidth = v.Style.RailRadius * 2f;
     box.center = new Vector3(0, 1, 0);
-    box.size = new Vector3(RailSpan + colliderWidth, 2f, colliderWidth);
+    box.size = new Vector3(RailSpan + colliderWidth, LadderSegment.Height, colliderWidth);
 
     // snap points at bottom and top, two metres apart
-    AddSnapPoint(l.transform, "Bottom", Vector3.zero);
+    AddSnapPoint(ladder.transform, "Bottom", Vector3.zero);
     // The snap points at 0 and 2 m line up with the box's ends, so stacked segments meet without a
     // gap.
-    AddSnapPoint(l.transform, "Top", Vector3.up * 2f);
+    AddSnapPoint(ladder.transform, "Top", Vector3.up * LadderSegment.Height);
 
     // one LOD over all the state renderers
-    var lodGroup = l.AddComponent<LODGroup>();
+    var lodGroup = ladder.AddComponent<LODGroup>();
     // A single LOD covers every state's renderers, including the inactive ones, and is culled
     // below 1% of screen height.
-    lodGroup.SetLODs([new LOD(.01f, l.GetComponentsInChildren<Renderer>(true))]);
+    lodGroup.SetLODs([new LOD(.01f, ladder.GetComponentsInChildren<Renderer>(true))]);
     lodGroup.RecalculateBounds();
 
     // point WearNTear at the ladder's own state objects
-    var w = l.GetComponent<WearNTear>();
+    var w = ladder.GetComponent<WearNTear>();
     if (w != null)
     {
       w.m_new = stateObjs[0]; w.m_worn = stateObjs[1]; w.m_broken = stateObjs[2];
@@ -240,39 +240,39 @@ internal static class Prefabs
       w.m_comOffset = Vector3.up;
     }
 
-    var piece = l.GetComponent<Piece>();
+    var piece = ladder.GetComponent<Piece>();
     piece.m_name = v.Name;
     piece.m_description = v.Description + Usage;
-    piece.m_resources = CombineCost(aboutRail, aboutRung);
+    piece.m_resources = CombineCost(railPiece, rungPiece);
     // The ladder uses its own icon if one loads, and otherwise the rail pole's icon.
-    piece.m_icon = Icons.Load(v.Prefab) ?? aboutRail.m_icon;
-    var segment = l.AddComponent<LadderSegment>();
+    piece.m_icon = Icons.Load(v.Prefab) ?? railPiece.m_icon;
+    var segment = ladder.AddComponent<LadderSegment>();
     // The climbing loss per segment comes from the variant's Segments count.
     segment.m_verticalLoss = LadderSegment.VerticalLossFor(v.Segments);
 
     BrisatroPlugin.Log.LogInfo(
-      $"Created {v.Prefab} ({mesh.vertexCount} verts) in {frames[0].name}" +
-      (kit != null ? " + " + kit.name : ""));
-    return l;
+      $"Created {v.Prefab} ({mesh.vertexCount} verts) in {woodMats[0].name}" +
+      (collarMat != null ? " + " + collarMat.name : ""));
+    return ladder;
   }
 
   // two copies of the pole's look as rails, scaled to the rail radius and a 2 m height,
   // standing on the ground at either side of the ladder
   static void AddPoleRails(Transform look, GameObject pole, GameObject state, Variant v, int layer)
   {
-    var seats = LookParts(pole, state, null);
-    if (seats.Count == 0)
+    var parts = LookParts(pole, state, null);
+    if (parts.Count == 0)
       return;
 
     var poleT = pole.transform;
-    var unseated = false;
+    var hasBox = false;
     var box = new Bounds();
-    foreach (var seat in seats)
+    foreach (var source in parts)
     {
-      // This maps the seat's local space into the pole root's space, so the box gathers every part
+      // This maps each part's local space into the pole root's space, so the box gathers every part
       // in one frame whatever its own transform.
-      var toPole = poleT.worldToLocalMatrix * seat.transform.localToWorldMatrix;
-      var b = seat.GetComponent<MeshFilter>().sharedMesh.bounds;
+      var toPole = poleT.worldToLocalMatrix * source.transform.localToWorldMatrix;
+      var b = source.GetComponent<MeshFilter>().sharedMesh.bounds;
       for (var c = 0; c < 8; c++)
       {
         // Each bit of c picks one side per axis, giving the eight corners. Bit 0 gives (0 or
@@ -281,10 +281,10 @@ internal static class Prefabs
         var corner = b.center + Vector3.Scale(b.extents,
           new Vector3((c & 1) * 2 - 1, (c & 2) - 1, ((c & 4) >> 1) - 1));
         var p = toPole.MultiplyPoint3x4(corner);
-        if (!unseated)
+        if (!hasBox)
         {
           box = new Bounds(p, Vector3.zero);
-          unseated = true;
+          hasBox = true;
         }
         else
           box.Encapsulate(p);
@@ -294,38 +294,38 @@ internal static class Prefabs
     var span = Mathf.Max(box.size.x, box.size.z);
     // The widest horizontal extent becomes the rail diameter, and the height becomes 2 m. For
     // example, a pole 0.2 m across and 4 m tall with RailRadius .085 scales to (0.85, 0.5, 0.85).
-    var fit = new Vector3(2 * v.Style.RailRadius / span, 2 / box.size.y,
+    var fit = new Vector3(2 * v.Style.RailRadius / span, LadderSegment.Height / box.size.y,
       2 * v.Style.RailRadius / span);
     var mats = new Dictionary<Material, Material>();
     // The offsets are ±RailSpan/2, putting each rail at the same spacing the generated rungs and
     // the collider use.
-    foreach (var x in new[] { -.31f, .31f })
+    foreach (var x in new[] { -RailSpan / 2, RailSpan / 2 })
     {
-      var trim = new GameObject("rail");
-      trim.transform.SetParent(look, false);
-      trim.transform.localPosition = new Vector3(x, 0, 0);
-      trim.transform.localScale = fit;
+      var rail = new GameObject("rail");
+      rail.transform.SetParent(look, false);
+      rail.transform.localPosition = new Vector3(x, 0, 0);
+      rail.transform.localScale = fit;
       var fitter = new GameObject("fit");
-      fitter.transform.SetParent(trim.transform, false);
+      fitter.transform.SetParent(rail.transform, false);
       // This moves the pole's footprint centre and lowest point to the rail's origin, so after
       // scaling the rail stands on y = 0 at its x.
       fitter.transform.localPosition = -new Vector3(box.center.x, box.min.y, box.center.z);
-      foreach (var seat in seats)
+      foreach (var source in parts)
       {
-        var part = new GameObject(seat.name) { layer = layer };
+        var part = new GameObject(source.name) { layer = layer };
         part.transform.SetParent(fitter.transform, false);
-        part.transform.localPosition = poleT.InverseTransformPoint(seat.transform.position);
-        part.transform.localRotation = Quaternion.Inverse(poleT.rotation) * seat.transform.rotation;
-        var ss = seat.transform.lossyScale;
+        part.transform.localPosition = poleT.InverseTransformPoint(source.transform.position);
+        part.transform.localRotation = Quaternion.Inverse(poleT.rotation) * source.transform.rotation;
+        var ss = source.transform.lossyScale;
         var ps = poleT.lossyScale;
         part.transform.localScale = new Vector3(ss.x / ps.x, ss.y / ps.y, ss.z / ps.z);
-        part.AddComponent<MeshFilter>().sharedMesh = seat.GetComponent<MeshFilter>().sharedMesh;
+        part.AddComponent<MeshFilter>().sharedMesh = source.GetComponent<MeshFilter>().sharedMesh;
         part.AddComponent<MeshRenderer>().sharedMaterials =
-          seat.sharedMaterials.Select(src =>
+          source.sharedMaterials.Select(src =>
           {
             if (src == null)
               return null;
-            // One copy per source material is shared by both rails and all seats, so each wear
+            // One copy per source material is shared by both rails and all parts, so each wear
             // state creates only as many materials as the pole uses.
             if (!mats.TryGetValue(src, out var copy))
               mats[src] = copy = LadderMaterial(src, v, ownUVs: false);
@@ -458,7 +458,7 @@ internal static class Prefabs
 
   static Piece.Requirement[] CombineCost(Piece rail, Piece rung)
   {
-    var streams = new List<Piece.Requirement>();
+    var merged = new List<Piece.Requirement>();
     var all = (rail?.m_resources ?? Array.Empty<Piece.Requirement>()).Concat(rung?.m_resources ??
       Array.Empty<Piece.Requirement>());
     foreach (var req in all)
@@ -467,17 +467,17 @@ internal static class Prefabs
         continue;
       // Matching items merge, so a rail costing 2 wood and a rung costing 1 wood make 3 wood.
       // Copies are made so the poles' own requirements are never changed.
-      var existing = streams.FirstOrDefault(t => t.m_resItem == req.m_resItem);
+      var existing = merged.FirstOrDefault(t => t.m_resItem == req.m_resItem);
       if (existing != null)
         existing.m_amount += req.m_amount;
       else
-        streams.Add(new Piece.Requirement
+        merged.Add(new Piece.Requirement
         {
           m_resItem = req.m_resItem, m_amount = req.m_amount, m_recover = true
         });
     }
 
-    return streams.ToArray();
+    return merged.ToArray();
   }
 
   [HarmonyPatch(typeof(ZNetScene), "Awake")]
