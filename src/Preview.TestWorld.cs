@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -45,7 +46,7 @@ internal class Preview : MonoBehaviour
 
     // Starts the test world from the main menu, doing by hand the profile and world saving the
     // menu screens normally do.
-    private static System.Collections.IEnumerator StartWorld(FejdStartup menu)
+    private static IEnumerator StartWorld(FejdStartup menu)
     {
         // Set before the first wait, so a title screen started again during the delay cannot start
         // a second run.
@@ -94,7 +95,7 @@ internal class Preview : MonoBehaviour
     {
         try
         {
-            var path = Path.Combine(BepInEx.Paths.BepInExRootPath, TriggerFile);
+            var path = Path.Combine(Paths.BepInExRootPath, TriggerFile);
             if (!File.Exists(path))
             {
                 return;
@@ -118,7 +119,7 @@ internal class Preview : MonoBehaviour
 
     private string _dir;
     private bool _finished;
-    private readonly System.Collections.Generic.List<string> _lines = new();
+    private readonly List<string> _lines = new();
     private const int Fps = 30;
     private float _wallFront;
     private float _floorTop;
@@ -158,7 +159,7 @@ internal class Preview : MonoBehaviour
 
     private void Start()
     {
-        _dir = Path.Combine(Path.Combine(Paths.GameRootPath, "Brisatro"), "preview");
+        _dir = Path.Combine(Paths.GameRootPath, "Brisatro", "preview");
         try
         {
             Directory.CreateDirectory(_dir);
@@ -196,8 +197,8 @@ internal class Preview : MonoBehaviour
         {
             // The whole report is rewritten after each note, so the file is complete up to the
             // last note even if the game quits or hangs.
-            File.WriteAllLines(Path.Combine(BepInEx.Paths.BepInExRootPath, ReportFile),
-                new[] { $"Brisatro preview {"1.0.0"}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}", "" }.Concat(_lines).ToArray());
+            File.WriteAllLines(Path.Combine(Paths.BepInExRootPath, ReportFile),
+                new[] { $"Brisatro preview 1.0.0, {DateTime.Now:yyyy-MM-dd HH:mm:ss}", "" }.Concat(_lines).ToArray());
         }
         catch
         {
@@ -270,7 +271,7 @@ internal class Preview : MonoBehaviour
         Note($"world loaded, player at {player.transform.position}");
 
         // A step that throws is noted and ends the run rather than stopping it silently.
-        System.Collections.IEnumerator body = null;
+        IEnumerator body = null;
         // Building the iterator only runs the method up to its first step, so the real work
         // happens inside the loop below, one MoveNext at a time.
         try { body = Showcase ? ShowcaseSteps(player) : Steps(player); }
@@ -352,7 +353,7 @@ internal class Preview : MonoBehaviour
             {
                 try
                 {
-                    Icons.Render(prefab, Path.Combine(Path.Combine(_dir, "icons"), prefab.name + "_" + pose.Suffix + ".png"), 256, pose);
+                    Icons.Render(prefab, Path.Combine(_dir, "icons", prefab.name + "_" + pose.Suffix + ".png"), 256, pose);
                 }
                 catch (Exception e)
                 {
@@ -386,28 +387,28 @@ internal class Preview : MonoBehaviour
         origin.x = Mathf.Round(origin.x);
         origin.z = Mathf.Round(origin.z);
         _origin = origin;
-        var native = float.MinValue;
+        var highest = float.MinValue;
         // Uses the highest ground over the whole footprint so no part of the floor ends up below
         // the terrain.
         for (float gx = -4f; gx <= 14f; gx += 2f)
         {
             for (float gz = -4f; gz <= 8f; gz += 2f)
             {
-                native = Mathf.Max(native, ZoneSystem.instance.GetGroundHeight(W(gx, 0f, gz)));
+                highest = Mathf.Max(highest, ZoneSystem.instance.GetGroundHeight(W(gx, 0f, gz)));
             }
         }
         // The floor is lifted 0.4 m above the highest ground point, and both the local and the
         // static origin take that height because W and L read _origin.
-        origin.y = _origin.y = native + 0.4f;
+        origin.y = _origin.y = highest + 0.4f;
 
         var cleared = 0;
-        var spots = new System.Collections.Generic.HashSet<ZNetView>();
+        var seen = new HashSet<ZNetView>();
         foreach (var col in Physics.OverlapSphere(W(4f, 0f, 4f), 40f))
         {
             var view = col.GetComponentInParent<ZNetView>();
             // A single object has many colliders, so the set makes sure each network view is
             // handled only once.
-            if (view == null || !spots.Add(view) || !view.IsValid())
+            if (view == null || !seen.Add(view) || !view.IsValid())
             {
                 continue;
             }
@@ -424,7 +425,7 @@ internal class Preview : MonoBehaviour
         yield return new WaitForSeconds(1);
 
         // Floor under the whole site.
-        var floors = new System.Collections.Generic.List<GameObject>();
+        var floors = new List<GameObject>();
         for (float i = -4f; i <= 13f; i += 2f)
         {
             for (float k = -3f; k <= 7f; k += 2f)
@@ -492,25 +493,25 @@ internal class Preview : MonoBehaviour
         Note($"site at {origin} facing {_frame * Vector3.forward} ({wallPrefab}): floor top {floorTop:F2}, wall front {wallFront:F2}, wall top {wallTop:F2} (local)");
 
         // Every variant, two segments tall, one per slot along the wall.
-        var stacks = new System.Collections.Generic.List<System.Collections.Generic.List<LadderSegment>>();
+        var stacks = new List<List<LadderSegment>>();
         var spacing = 1.7f;
 
         // Far enough out that the rail touches the front of the wall.
         for (var s = 0; s < Prefabs.Ladders.Count; s++)
         {
-            var seg = new System.Collections.Generic.List<LadderSegment>();
+            var stack = new List<LadderSegment>();
             // The rail radius plus 1 cm places the rail against the wall face without overlapping
             // it; 0.08 m is used for ladders that have no known variant.
             var depth = Prefabs.VariantOf.TryGetValue(Prefabs.Ladders[s], out var v) ? v.Style.RailRadius + 0.01f : 0.08f;
             for (var segment = 0; segment < 2; segment++)
             {
-                var ladder = Spawn(Prefabs.Ladders[s].name, W(s * spacing, floorTop + segment * 2f, wallFront + depth), _frame);
+                var ladder = Spawn(Prefabs.Ladders[s].name, W(s * spacing, floorTop + segment * LadderSegment.Height, wallFront + depth), _frame);
                 if (ladder != null)
                 {
-                    seg.Add(ladder.GetComponent<LadderSegment>());
+                    stack.Add(ladder.GetComponent<LadderSegment>());
                 }
             }
-            stacks.Add(seg);
+            stacks.Add(stack);
         }
         Note($"built {stacks.Count} ladders");
         player.transform.position = W(4f, floorTop, -6f);
@@ -576,7 +577,7 @@ internal class Preview : MonoBehaviour
         }
     }
 
-    private System.Collections.IEnumerator ShowcaseSteps(Player player)
+    private IEnumerator ShowcaseSteps(Player player)
     {
         EnvMan.instance.m_debugTimeOfDay = true;
         EnvMan.instance.m_debugTime = 0.37f;
@@ -605,11 +606,11 @@ internal class Preview : MonoBehaviour
         _origin.y = gmax + 0.3f;
 
         var cleared = 0;
-        var spots = new System.Collections.Generic.HashSet<ZNetView>();
+        var seen = new HashSet<ZNetView>();
         foreach (var col in Physics.OverlapSphere(W(4f, 0f, 6f), 17f))
         {
             var view = col.GetComponentInParent<ZNetView>();
-            if (view == null || !spots.Add(view) || !view.IsValid())
+            if (view == null || !seen.Add(view) || !view.IsValid())
             {
                 continue;
             }
@@ -693,7 +694,7 @@ internal class Preview : MonoBehaviour
             var depth = Prefabs.VariantOf.TryGetValue(prefab, out var v) ? v.Style.RailRadius + 0.01f : 0.08f;
             for (var seg = 0; seg < place[i].n; seg++)
             {
-                Spawn(prefab.name, W(place[i].x, floorTop + seg * 2f, wallFront + depth), _frame);
+                Spawn(prefab.name, W(place[i].x, floorTop + seg * LadderSegment.Height, wallFront + depth), _frame);
             }
         }
 
@@ -782,9 +783,9 @@ internal class Preview : MonoBehaviour
     // ---- Trailer ----------------------------------------------------------
 
     // One camera path, rendered frame by frame, shot after shot.
-    private System.Collections.IEnumerator TrailerSteps(Player player)
+    private IEnumerator TrailerSteps(Player player)
     {
-        _frameDir = Path.Combine(Path.Combine(Path.Combine(Paths.GameRootPath, "Brisatro"), "trailer"), "frames");
+        _frameDir = Path.Combine(Paths.GameRootPath, "Brisatro", "trailer", "frames");
         try
         {
             Directory.CreateDirectory(_frameDir);
@@ -804,15 +805,14 @@ internal class Preview : MonoBehaviour
         player.SetGhostMode(true);
         Crisp();
 
-        // Here x stores the floor height, not a position along the wall.
-        var x = _floorTop;
+        var floorTop = _floorTop;
         var wallFront = _wallFront;
         const float runX = 16f;
         for (float cx = runX - 2f; cx <= runX + 2f; cx += 2f)
         {
             for (var ring = 0; ring < 4; ring++)
             {
-                var wall = Spawn("woodwall", W(cx, x + ring * 2f, 0f), _frame);
+                var wall = Spawn("woodwall", W(cx, floorTop + ring * 2f, 0f), _frame);
                 if (wall == null)
                 {
                     continue;
@@ -825,52 +825,52 @@ internal class Preview : MonoBehaviour
                     b = Local(ColliderBounds(wall));
                 }
                 wall.transform.position += _frame * new Vector3(cx - b.center.x, 0f, -b.center.z)
-                                           + Vector3.up * (x + ring * 2f - b.min.y);
+                                           + Vector3.up * (floorTop + ring * 2f - b.min.y);
                 Physics.SyncTransforms();
             }
         }
         for (float cx = runX - 2f; cx <= runX + 2f; cx += 2f)
         {
-            Spawn("wood_floor", W(cx, x - 0.1f, 2f), _frame);
+            Spawn("wood_floor", W(cx, floorTop - 0.1f, 2f), _frame);
         }
 
         // Three tall ladders standing on the ground further along.
-        foreach (var run in new[] { ("Brisatro_Ladder", 8, 22f), ("Brisatro_Ladder_CoreWood", 9, 23.4f), ("Brisatro_Ladder_Dvergr", 10, 24.8f) })
+        foreach (var (prefab, count, along) in new[] { ("Brisatro_Ladder", 8, 22f), ("Brisatro_Ladder_CoreWood", 9, 23.4f), ("Brisatro_Ladder_Dvergr", 10, 24.8f) })
         {
-            var pos = W(run.Item3, 0f, 1.5f);
+            var pos = W(along, 0f, 1.5f);
             // Each tall ladder is sunk 0.2 m into the ground at its own spot, so its foot does not
             // float on a slope.
             pos.y = ZoneSystem.instance.GetGroundHeight(pos) - 0.2f;
-            for (var seg = 0; seg < run.Item2; seg++)
+            for (var seg = 0; seg < count; seg++)
             {
-                Spawn(run.Item1, pos + Vector3.up * (seg * 2f), _frame);
+                Spawn(prefab, pos + Vector3.up * (seg * LadderSegment.Height), _frame);
             }
         }
         yield return new WaitForSeconds(3);
 
         // The ladder built up segment by segment in front of the new wall.
-        var core = Prefabs.Ladders.FirstOrDefault(l => l.name == "Brisatro_Ladder_Dvergr");
-        var depth = core != null && Prefabs.VariantOf.TryGetValue(core, out var cv) ? cv.Style.RailRadius + 0.01f : 0.08f;
+        var dvergr = Prefabs.Ladders.FirstOrDefault(l => l.name == "Brisatro_Ladder_Dvergr");
+        var depth = dvergr != null && Prefabs.VariantOf.TryGetValue(dvergr, out var cv) ? cv.Style.RailRadius + 0.01f : 0.08f;
 
-        var placed = new System.Collections.Generic.List<GameObject>();
+        var placed = new List<GameObject>();
 
         LadderSegment climbOn = null;
         var climbed = false;
 
-        var shots = new System.Collections.Generic.List<TShot>
+        var shots = new List<TrailerShot>
         {
-            new TShot { Name = "01_establish", From = 0f, To = 16f / 3f,
+            new TrailerShot { Name = "01_establish", From = 0f, To = 16f / 3f,
                 Camera = (u, t) => (Vector3.Lerp(W(4.2f, 3.4f, 21f), W(4.2f, 2.8f, 14f), Smooth(u)), W(4.2f, 3.8f, 0f), 50f) },
-            new TShot { Name = "02_stack", From = 16f / 3f, To = 40f / 3f,
+            new TrailerShot { Name = "02_stack", From = 16f / 3f, To = 40f / 3f,
                 Each = (u, t) =>
                 {
                     // One more segment every 4/3 s, starting 0.3 s into the shot, up to four.
                     var due = Mathf.Min(4, 1 + Mathf.FloorToInt((t - 16f / 3f - 0.3f) / (4f / 3f)));
                     // Catches up to the count due, so a frame that lands late still places every
                     // segment owed; a failed spawn stops the loop and it is retried next frame.
-                    while (placed.Count < due && core != null)
+                    while (placed.Count < due && dvergr != null)
                     {
-                        var ladder = Spawn(core.name, W(runX, x + placed.Count * 2f, wallFront + depth), _frame);
+                        var ladder = Spawn(dvergr.name, W(runX, floorTop + placed.Count * LadderSegment.Height, wallFront + depth), _frame);
                         if (ladder == null)
                         {
                             break;
@@ -882,7 +882,7 @@ internal class Preview : MonoBehaviour
                     }
                 },
                 Camera = (u, t) => (W(runX + 3.4f - 1.2f * u, 1.8f + 4.5f * Smooth(u), wallFront + 6.5f), W(runX, 1.6f + 5f * Smooth(u), wallFront), 50f) },
-            new TShot { Name = "03_climb", From = 40f / 3f, To = 20f,
+            new TrailerShot { Name = "03_climb", From = 40f / 3f, To = 20f,
                 Each = (u, t) =>
                 {
                     if (climbOn == null)
@@ -890,7 +890,7 @@ internal class Preview : MonoBehaviour
                         // Takes the first ladder segment near the foot of the ladder at x = 2.6
                         // that the showcase placed. The search is repeated each frame until one is
                         // found.
-                        climbOn = Physics.OverlapSphere(W(2.6f, x + 1f, wallFront), 0.6f)
+                        climbOn = Physics.OverlapSphere(W(2.6f, floorTop + 1f, wallFront), 0.6f)
                             .Select(c => c.GetComponentInParent<LadderSegment>())
                             .FirstOrDefault(l => l != null);
                     }
@@ -915,20 +915,20 @@ internal class Preview : MonoBehaviour
                     var look = Vector3.Lerp(W(2.6f, 1.9f, wallFront), W(2.6f, 6.6f, wallFront - 1.2f), e);
                     return (stand, look, 50f);
                 } },
-            new TShot { Name = "04_sets", From = 20f, To = 88f / 3f,
+            new TrailerShot { Name = "04_sets", From = 20f, To = 88f / 3f,
                 Camera = (u, t) =>
                 {
                     var along = Mathf.Lerp(-3.5f, 12.6f, Smooth(u));
                     return (W(along + 1.2f, 2.3f, wallFront + 3.6f), W(along - 0.4f, 2.4f, wallFront), 45f);
                 } },
-            new TShot { Name = "05_tall", From = 88f / 3f, To = 36f,
+            new TrailerShot { Name = "05_tall", From = 88f / 3f, To = 36f,
                 Camera = (u, t) => (W(21f, 1.2f, 9.5f), W(23.4f, Mathf.Lerp(3f, 16f, Smooth(u)), 1.5f), 55f) },
-            new TShot { Name = "06_end", From = 36f, To = 44f,
+            new TrailerShot { Name = "06_end", From = 36f, To = 44f,
                 Camera = (u, t) => (Vector3.Lerp(W(9f, 5f, 22f), W(9f, 6f, 28f), Smooth(u)), W(9f, 4.5f, 0f), 50f) }
         };
         WriteShotList(shots);
 
-        player.transform.position = W(2.6f, x + 0.05f, wallFront + 0.75f);
+        player.transform.position = W(2.6f, floorTop + 0.05f, wallFront + 0.75f);
         player.transform.rotation = _frame * Quaternion.LookRotation(Vector3.back);
         Physics.SyncTransforms();
         yield return new WaitForSeconds(2);
@@ -948,7 +948,7 @@ internal class Preview : MonoBehaviour
 
     // One shot rendered frame by frame: tick, aim, settle, read the pixels, write the frame.
     // Time.captureFramerate is what keeps the clock and the frames paired.
-    private System.Collections.IEnumerator RenderShot(TShot shot)
+    private IEnumerator RenderShot(TrailerShot shot)
     {
         // Frame numbers come from absolute shot times, so consecutive shots join without gaps or
         // repeats. For example, 16/3 s at 30 fps rounds to frame 160, which ends one shot and
@@ -968,9 +968,9 @@ internal class Preview : MonoBehaviour
             {
                 shot.Each?.Invoke(u, time);
                 var framing = shot.Camera(u, time);
-                _camPos = framing.Item1;
-                _camRot = Quaternion.LookRotation(framing.Item2 - framing.Item1);
-                _camFov = framing.Item3;
+                _camPos = framing.pos;
+                _camRot = Quaternion.LookRotation(framing.at - framing.pos);
+                _camFov = framing.fov;
             }
             catch (Exception e)
             {
@@ -985,7 +985,7 @@ internal class Preview : MonoBehaviour
                 tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
                 tex.Apply();
                 File.WriteAllBytes(Path.Combine(_frameDir, $"f{f:D5}.jpg"), tex.EncodeToJPG(95));
-                UnityEngine.Object.Destroy(tex);
+                Destroy(tex);
                 _framesSaved++;
             }
             catch (Exception e)
@@ -1000,7 +1000,7 @@ internal class Preview : MonoBehaviour
         Time.captureFramerate = 0;
     }
 
-    private void WriteShotList(System.Collections.Generic.List<TShot> shots)
+    private void WriteShotList(List<TrailerShot> shots)
     {
         try
         {
@@ -1072,7 +1072,7 @@ internal class Preview : MonoBehaviour
         }
     }
 
-    private class TShot
+    private class TrailerShot
     {
         public string Name;
         public float From;
