@@ -231,9 +231,7 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
                     Vector3 at = hit.point + Vector3.up * 0.05f;
                     // Body check from 0.5 m to 1.55 m above the feet, leaving the lowest part of
                     // the body out so small bumps on the ground don't block the spot.
-                    // The ladder itself doesn't count, as in PathBlocked.
-                    if (System.Array.Exists(Physics.OverlapCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
-                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore), c => c.GetComponentInParent<LadderSegment>() == null)) continue;
+                    if (BodyBlocked(at)) continue;
                     spot = at;
                     look = dir;
                     return true;
@@ -266,8 +264,7 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
                     if (hit.point.y >= top.Top.y - TopZone) break;
                     ground = true;
                     Vector3 at = hit.point + Vector3.up * 0.05f;
-                    if (System.Array.Exists(Physics.OverlapCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
-                        BodyRadius, _blockMask, QueryTriggerInteraction.Ignore), c => c.GetComponentInParent<LadderSegment>() == null)) continue;
+                    if (BodyBlocked(at)) continue;
                     // The way along the ladder's column must be clear.
                     if (PathBlocked(top.Foot + dir * PathOffset, at.y + 0.7f, top.Top.y + 1.2f)) break;
                     spot = at;
@@ -292,6 +289,11 @@ public class LadderSegment : MonoBehaviour, Interactable, Hoverable
             if (hit.GetComponentInParent<LadderSegment>() == null) return true;
         return false;
     }
+
+    // The body standing at a spot; the ladder itself doesn't count, as in PathBlocked.
+    private static bool BodyBlocked(Vector3 at) =>
+        System.Array.Exists(Physics.OverlapCapsule(at + Vector3.up * 0.45f, at + Vector3.up * 1.5f,
+            BodyRadius, _blockMask, QueryTriggerInteraction.Ignore), c => c.GetComponentInParent<LadderSegment>() == null);
 
     private static void InitMasks()
     {
